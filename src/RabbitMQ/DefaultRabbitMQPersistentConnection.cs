@@ -231,6 +231,8 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
                 return;
             }
 
+            _disposed = true;
+
             if (disposing)
             {
                 try
@@ -243,8 +245,6 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
                     _logger.LogError(ex.ToString());
                 }
             }
-
-            _disposed = true;
         }
     }
 }
