@@ -1,28 +1,9 @@
-using System;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
 {
     /// <summary>
-    /// Writes a double as a JSON number, and NaN, Infinity and -Infinity, which JSON numbers cannot
-    /// carry, as those strings; reads both forms back.
+    /// Writes a double as a JSON number, or as "NaN", "Infinity" or "-Infinity", and reads both forms.
     /// </summary>
-    public class DoubleJsonConverter : JsonConverter<double>
+    public class DoubleJsonConverter : NamedFloatingPointJsonConverter<double>
     {
-        private static readonly JsonSerializerOptions NamedLiterals = new JsonSerializerOptions
-        {
-            NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals
-        };
-
-        public override double Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        {
-            return JsonSerializer.Deserialize<double>(ref reader, NamedLiterals);
-        }
-
-        public override void Write(Utf8JsonWriter writer, double value, JsonSerializerOptions options)
-        {
-            JsonSerializer.Serialize(writer, value, NamedLiterals);
-        }
     }
 }
