@@ -20,10 +20,10 @@ var configuration = new AmqpConfiguration
 var logger = new ConsoleLogger();
 using var connection = new DefaultRabbitMQPersistentConnection(configuration, logger);
 
-var greetings = new TaskCompletionSource<Greeting>(TaskCreationOptions.RunContinuationsAsynchronously);
+var greeted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 var services = new ServiceContainer();
 services.AddService(typeof(SquareHandler), new SquareHandler());
-services.AddService(typeof(GreetingHandler), new GreetingHandler(greetings));
+services.AddService(typeof(GreetingHandler), new GreetingHandler(greeted));
 var users = new StandInUserServicesClient(new Dictionary<string, (string, string)> { ["example-key"] = ("user-1", "org-1") });
 
 using var listener = new EventBusRabbitMQListener(connection, logger, new InMemoryEventBusSubscriptionsManager(),
@@ -41,7 +41,7 @@ var refused = await client.PublishRequest<SquareRequest, SquareResponse>("unknow
 Console.WriteLine($"A request with an unknown API key got the error {refused.Error.Name}");
 
 await client.PublishBroadcast("example-key", "example.greeting", new Greeting("hello from the example"));
-Console.WriteLine($"The broadcast handler got: {(await greetings.Task.WaitAsync(TimeSpan.FromSeconds(10))).Text}");
+await greeted.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
 listener.Shutdown();
 
@@ -61,12 +61,16 @@ class SquareHandler : BaseIntegrationRequestHandler
 [Event("example.greeting")]
 class GreetingHandler : BaseIntegrationRequestHandler
 {
-    private readonly TaskCompletionSource<Greeting> _greetings;
+    private readonly TaskCompletionSource _greeted;
 
-    public GreetingHandler(TaskCompletionSource<Greeting> greetings)
+    public GreetingHandler(TaskCompletionSource greeted)
     {
-        _greetings = greetings;
+        _greeted = greeted;
     }
 
-    public void Handle(Greeting greeting) => _greetings.TrySetResult(greeting);
+    public void Handle(Greeting greeting)
+    {
+        Console.WriteLine($"The broadcast handler got: {greeting.Text}");
+        _greeted.TrySetResult();
+    }
 }
