@@ -1,6 +1,8 @@
 using System;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using NationalInstruments.SystemLink.EventBus.RabbitMQ;
+using RabbitMQ.Client.Exceptions;
 using Xunit;
 
 namespace EventBus.Tests
@@ -49,6 +51,15 @@ namespace EventBus.Tests
         {
             await Assert.ThrowsAsync<OperationCanceledException>(() => _bus.Client.PublishRequest<Number, Number>(
                 Bus.KnownKey, "tests.nobody", new Number(), TimeSpan.FromMilliseconds(500)));
+        }
+
+        [Fact]
+        public async Task FailedInitializationSurfacesItsCause()
+        {
+            // Declaring a reserved exchange as a topic exchange is refused by the broker.
+            using var client = new EventBusRabbitMQClient(_bus.Connection, Bus.Logger, "amq.direct", "eventbus-tests-refused");
+
+            await Assert.ThrowsAsync<OperationInterruptedException>(() => client.PublishBroadcast(Bus.KnownKey, "tests.broadcast", new Number()));
         }
 
         [Fact]

@@ -25,11 +25,12 @@ namespace EventBus.Tests
         public void TlsConnectsOnlyWithTheBrokersCertificate()
         {
             var configuration = Bus.Configuration();
-            configuration.Port = "5671";
             configuration.UseTls = true;
             configuration.TlsServerName = "localhost";
-            using (var refused = new DefaultRabbitMQPersistentConnection(configuration, Bus.Logger))
+            foreach (var port in new[] { "not-a-number", "5671" })
             {
+                configuration.Port = port;
+                using var refused = new DefaultRabbitMQPersistentConnection(configuration, Bus.Logger);
                 Assert.Throws<BrokerUnreachableException>(() => refused.TryConnect());
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Security;
 using System.Security.Authentication;
@@ -26,6 +27,8 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
         private ConnectionFactory _connectionFactory;
         private bool _disposed;
         private IConnection _connection;
+        // Connections dropped by ReinitializeConnectionAsync; their channels stay in use and recover, so they are closed at Dispose
+        private readonly ConcurrentBag<IConnection> _replacedConnections = new ConcurrentBag<IConnection>();
 
         public DefaultRabbitMQPersistentConnection(AmqpConfiguration amqpConfiguration, ILogger logger)
         {
@@ -72,8 +75,7 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
             {
                 _logger.LogError("Invalid AMQP port from environment: " + _amqpConfiguration.Port + " - "
                     + exception.Message);
-                // Still able host without port from RabbitMQ driver defaults, just return.
-                return;
+                // Still able to reach the host on the RabbitMQ driver's default port, so go on with the TLS setup.
             }
 
             if (_amqpConfiguration.UseTls)
@@ -132,10 +134,14 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
         }
 
         /// <summary>
-        /// Drops the current connection and reconnects in the background, retrying until it succeeds.
+        /// Drops the current connection, keeping it to close at Dispose, and reconnects in the background, retrying until it succeeds.
         /// </summary>
         public void ReinitializeConnectionAsync()
         {
+            if (_connection != null)
+            {
+                _replacedConnections.Add(_connection);
+            }
             _connection = null;
             var retryPolicy = EventBusRabbitMQ.GetConnectRetryPolicy(_logger);
 
@@ -239,6 +245,10 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
                 {
                     _certificate?.Dispose();
                     _connection?.Dispose();
+                    foreach (var connection in _replacedConnections)
+                    {
+                        connection.Dispose();
+                    }
                 }
                 catch (IOException ex)
                 {

@@ -82,8 +82,8 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
 
         private static TimeSpan GetNextWaitTimespan(int retryAttempt)
         {
-            var timeToWait = TimeSpan.FromSeconds(Math.Pow(2, retryAttempt));
             var maxTimeToWait = TimeSpan.FromMinutes(5);
+            var timeToWait = TimeSpan.FromSeconds(Math.Min(Math.Pow(2, retryAttempt), maxTimeToWait.TotalSeconds));
             return timeToWait < maxTimeToWait ? timeToWait : maxTimeToWait;
         }
 

@@ -84,7 +84,7 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
                 StartBasicConsume(_consumerChannel, _queueName);
 
                 _isInitialized.SetResult(true);
-            });
+            }).ContinueWith(task => _isInitialized.SetException(task.Exception.InnerExceptions), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -167,11 +167,14 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
                 Origin = _queueName
             };
 
-            // Bind the response routing key so the response is delivered to this client's queue
-            _consumerChannel.QueueBind(_queueName, _exchangeName, responseRoutingKeyBinding);
+            lock (_consumerChannel)
+            {
+                // Bind the response routing key so the response is delivered to this client's queue
+                _consumerChannel.QueueBind(_queueName, _exchangeName, responseRoutingKeyBinding);
 
-            // Support RPC services that send back a legacy ID formatted correlationid.
-            _consumerChannel.QueueBind(_queueName, _exchangeName, legacyReplyToRoutingKeyBinding);
+                // Support RPC services that send back a legacy ID formatted correlationid.
+                _consumerChannel.QueueBind(_queueName, _exchangeName, legacyReplyToRoutingKeyBinding);
+            }
 
             var requestCompletionSource = new TaskCompletionSource<EventResult>();
             _pendingRequests.AddOrUpdate(header.CorrelationId, requestCompletionSource, (a, b) => requestCompletionSource);
@@ -289,6 +292,9 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
             {
                 throw new OperationCanceledException("Connection could not be estalished within 30 seconds");
             }
+
+            // Rethrows the cause when the initialization failed
+            await _isInitialized.Task.ConfigureAwait(false);
         }
 
         public void Dispose()
