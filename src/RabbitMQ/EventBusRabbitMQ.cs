@@ -82,9 +82,9 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
 
         private static TimeSpan GetNextWaitTimespan(int retryAttempt)
         {
+            var secondsToWait = Math.Pow(2, retryAttempt);
             var maxTimeToWait = TimeSpan.FromMinutes(5);
-            var timeToWait = TimeSpan.FromSeconds(Math.Min(Math.Pow(2, retryAttempt), maxTimeToWait.TotalSeconds));
-            return timeToWait < maxTimeToWait ? timeToWait : maxTimeToWait;
+            return secondsToWait < maxTimeToWait.TotalSeconds ? TimeSpan.FromSeconds(secondsToWait) : maxTimeToWait;
         }
 
         /// <summary>
