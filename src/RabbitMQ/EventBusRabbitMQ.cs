@@ -120,7 +120,7 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
             basicProperties.Timestamp = new AmqpTimestamp(DateTimeOffset.Now.ToUnixTimeSeconds());
             basicProperties.MessageId = Guid.NewGuid().ToString();
             basicProperties.CorrelationId = header.CorrelationId ?? Guid.NewGuid().ToString();
-            basicProperties.ContentType = "application/json";
+            basicProperties.ContentType = MessageContentType.Json;
             basicProperties.Persistent = header.Persistent;
             basicProperties.ReplyTo = header.ReplyTo;
 
