@@ -153,8 +153,7 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
         /// </summary>
         public static string GetResponseRoutingKeyBinding(string queueName, string responseName)
         {
-            string key = SubscriptionKeyPrefix + queueName + "." + responseName;
-            return key;
+            return SubscriptionKeyPrefix + queueName + "." + responseName;
         }
 
         public static string GetLegacyResponseRoutingKeyBinding(string replyTo)
@@ -263,7 +262,7 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
             // As of RabbitMQ.Client 5.0.0/AMQP 0.9.1 headers only have byte[] as arguments,
             // see: https://www.rabbitmq.com/amqp-0-9-1-errata.html#section_29
             // this might change with future releases of AMQP
-            return (value as byte[]) != null ? Encoding.UTF8.GetString(value as byte[]) : null;
+            return value is byte[] bytes ? Encoding.UTF8.GetString(bytes) : null;
         }
 
         /// <summary>

@@ -202,11 +202,10 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
         {
             // Everything is bound to the instance queue, regardless of the service name,
             // so that integrations running on multiple instances don't have their events duplicated.
-            string routingKey = eventName;
             // The event name is used directly as the topic binding key, so wildcards in it (* or
             // #) widen what this queue receives; two handlers with the same event name produce the
             // same binding.
-            _consumerChannel.QueueBind(queue: _queueName, exchange: _exchangeName, routingKey, null);
+            _consumerChannel.QueueBind(queue: _queueName, exchange: _exchangeName, routingKey: eventName, null);
         }
 
         private void StartBasicConsume()
@@ -262,22 +261,19 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
             var stopwatch = new Stopwatch();
             stopwatch.Start();
 
-            var apiKey = headers.ApiKey;
             // Authentication runs once per message, before dispatch, and every handler shares its
             // result; if AuthAsync throws, dispatch is skipped and EndEvent is not logged.
-            var authResult = await Authenticate(apiKey).ConfigureAwait(false);
-            var eventName = eventInfo.Name;
-            await DispatchEvent(eventName, message, headers, authResult).ConfigureAwait(false);
+            var authResult = await Authenticate(headers.ApiKey).ConfigureAwait(false);
+            await DispatchEvent(eventInfo.Name, message, headers, authResult).ConfigureAwait(false);
 
             stopwatch.Stop();
-            var elapsedMs = stopwatch.ElapsedMilliseconds;
 
             // Duration covers authentication plus all handlers for this message; user and
             // workspace ids are null when authentication found none.
             var finalEventInfo = new
             {
                 eventInfo,
-                Duration = elapsedMs,
+                Duration = stopwatch.ElapsedMilliseconds,
                 UserId = authResult.User?.Id,
                 WorkspaceId = authResult.Org?.Id
             };
@@ -469,7 +465,7 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
                 else if (arg.HasDefaultValue)
                 {
                     // Preserve default parameter value by yielding a "Type.Missing"
-                    yield return System.Type.Missing;
+                    yield return Type.Missing;
                 }
                 else
                 {
