@@ -238,12 +238,12 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
             var i = 0;
             while (true)
             {
-                var errorArgs = GetHeaderProperty(properties, string.Format(ErrorArgsPropertyName, i));
-                if (string.IsNullOrEmpty(errorArgs))
+                var errorArg = GetHeaderProperty(properties, string.Format(ErrorArgsPropertyName, i));
+                if (string.IsNullOrEmpty(errorArg))
                 {
                     yield break;
                 }
-                yield return errorArgs;
+                yield return errorArg;
                 i++;
             }
         }

@@ -177,7 +177,7 @@ namespace NationalInstruments.SystemLink.EventBus.RabbitMQ
             }
 
             var requestCompletionSource = new TaskCompletionSource<EventResult>();
-            _pendingRequests.AddOrUpdate(header.CorrelationId, requestCompletionSource, (a, b) => requestCompletionSource);
+            _pendingRequests.AddOrUpdate(header.CorrelationId, requestCompletionSource, (_, _) => requestCompletionSource);
 
             try
             {
